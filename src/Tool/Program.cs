@@ -125,7 +125,7 @@ namespace QUAVIRA.Tools.ISOAVDPCopy
                 return;
             }
 
-            UdfImage u = new UdfImage(f);
+            using UdfImage u = new UdfImage(f);
             
             if (u.CopyAVDP())
             {

@@ -80,5 +80,17 @@ namespace QUAVIRA.Tools.ISOAVDPCopy.Tests
             Assert.Equal(before, File.ReadAllBytes(path));
         }
 
+        [Fact]
+        public void CopiesAVDPNearestTheEndToLastSector()
+        {
+            string path = Image(600, (256, 0x8000, 32), (344, 0x10000, 48));
+            byte[] avdp = File.ReadAllBytes(path).AsSpan(344 * 2048, 32).ToArray();
+
+            Assert.Contains("> Copy successful.", Run(path));
+
+            byte[] after = File.ReadAllBytes(path);
+            Assert.Equal(600 * 2048, after.Length);
+            Assert.Equal(avdp, after.AsSpan(after.Length - 2048, 32).ToArray());
+        }
     }
 }
