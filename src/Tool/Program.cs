@@ -25,7 +25,7 @@ namespace QUAVIRA.Tools.ISOAVDPCopy
                 _fs = _fi.Open(FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
                 _br = new BinaryReader(_fs);
 
-                if (!(_FindAVDP())) throw new IOException("Failed to locate AVDP in acceptable range of bytes.");
+                if (!_FindAVDP()) throw new IOException("Failed to locate AVDP in acceptable range of bytes.");
 
                 _fs.Seek(-2048, SeekOrigin.End);
                 _fs.Write(_avdp, 0, _avdp.Length);
@@ -49,7 +49,7 @@ namespace QUAVIRA.Tools.ISOAVDPCopy
             {
                 if (_IsAVDPCandidate())
                 {
-                    _fs.Read(_avdp, 0, 32);
+                    _fs.Read(_avdp, 0, _avdp.Length);
                     found = true;
                     break;
                 }
